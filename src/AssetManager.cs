@@ -53,7 +53,7 @@ namespace Galnefen.AssetManagement {
         /// <summary>
         /// Unloads the asset that was loaded with the specified address.
         /// <para/>
-        /// Assets loaded with a null address (for example through an AssetReference) can't be found this way.
+        /// Assets loaded only with a null address (for example through an AssetReference) can't be found this way.
         /// </summary>
         /// <returns>Whether the asset was unloaded.</returns>
         public bool Unload(string address) {
@@ -67,7 +67,7 @@ namespace Galnefen.AssetManagement {
         // ---------- Implementation ----------
         protected class AssetData {
             /// <summary>
-            /// The reference and address from the call that created the record.
+            /// The reference from the call that created the record, and the first address it was loaded with.
             /// </summary>
             public AssetReference reference = null;
             public string address = null;
@@ -98,7 +98,11 @@ namespace Galnefen.AssetManagement {
             string assetTypeHint = null
         ) where AssetType : UnityEngine.Object {
             string key = (string) reference.RuntimeKey;
-            if (assets.ContainsKey(key)) return (AssetData<AssetType>) assets[key];
+            if (assets.ContainsKey(key)) {
+                // A record made with a null address takes a later load's address, so Unload(address) can reach it.
+                if (assets[key].address == null) assets[key].address = address;
+                return (AssetData<AssetType>) assets[key];
+            }
 
             AsyncOperationHandle<AssetType> handle = Addressables.LoadAssetAsync<AssetType>(reference.RuntimeKey);
             var data = new AssetData<AssetType>() {

@@ -198,12 +198,15 @@ namespace Galnefen.AssetManagement.Tests {
         public async Task UnloadByAddressNeedsTheAddressOfTheLoad() {
             string a = AddAsset("a");
             await manager.Load<UnityEngine.Object>(new AssetReference(a), AssetGroup.Menu);
-            await manager.LoadAssets<UnityEngine.Object>(new[] { a }, false);
-            manager.Unload(AssetGroup.Menu);
 
             Assert.False(manager.Unload("never loaded"));
             Assert.False(manager.Unload(a));
-            Assert.Equal(1, Addressables.LiveHandleCount(a));
+
+            // A later ungrouped load with the address makes the asset reachable by it.
+            await manager.LoadAssets<UnityEngine.Object>(new[] { a }, false);
+            manager.Unload(AssetGroup.Menu);
+            Assert.True(manager.Unload(a));
+            Assert.Equal(0, Addressables.LiveHandleCount(a));
         }
     }
 }
