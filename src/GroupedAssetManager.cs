@@ -614,7 +614,7 @@ namespace Galnefen.AssetManagement {
         protected virtual bool IsAssetInUseAnywhere(AssetReference reference) {
             string key = (string) reference.RuntimeKey;
             return
-                ungroupedAssets.Contains((string) reference.RuntimeKey) ||
+                ungroupedAssets.Contains(key) ||
                 (groupedAssets.ContainsKey(key) && groupedAssets[key].groups.Count > 0);
         }
 
